@@ -92,7 +92,7 @@ public class ThermalAddInTests
 		}
 		oAddIn.Uninitialize();
 		Assert.True(oLaunch.Join(20000));
-		Assert.Contains("[Too hot]\nHot\nOpen the cabinet\n1: Shut Down\n2: Ignore\nHost: closing", oOut.ToString().Replace("\r", ""));
+		Assert.Contains("[Too hot]\nHot\nOpen the cabinet\n1: Shut Down\n2: Ignore\nHost: closing", oOut.ToString());
 	}
 
 	[Fact]

@@ -41,6 +41,9 @@ namespace Vista_Thermal_AddIn
         [DllImport("advapi32.dll", ExactSpelling = true, SetLastError = true)]
         internal static extern bool AdjustTokenPrivileges(IntPtr htok, bool disall, ref TokPriv1Luid newst, int len, IntPtr prev, IntPtr relen);
 
+        [DllImport("kernel32.dll", SetLastError = true)]
+        internal static extern bool CloseHandle(IntPtr h);
+
         [DllImport("user32.dll", ExactSpelling = true, SetLastError = true)]
         internal static extern bool ExitWindowsEx(int flg, int rea);
 
@@ -144,7 +147,7 @@ namespace Vista_Thermal_AddIn
             {
                 HandleException(e);
             }
-            oKey.Close();
+            oKey?.Close();
 		}
 
         /// <summary>
@@ -179,21 +182,21 @@ namespace Vista_Thermal_AddIn
         public void LocalizationStr(int LnagID)
         {
             // The subkey name is the culture LCID in hex, so 1033 reads STR\409. If that subkey
-            // does not exist, LocalizationKey is null and the reads below throw.
+            // does not exist, LocalizationKey is null and the built-in defaults are used.
             RegistryKey LocalizationKey = Registry.LocalMachine.OpenSubKey(string.Format(@"SOFTWARE\EHMSAS\STR\{0:X}", LnagID));
-            ThermalDlgBtn1 = (string)LocalizationKey.GetValue("IDS_THRDIALOGBTN1", @"Shut Down");
-            ThermalDlgBtn2 = (string)LocalizationKey.GetValue("IDS_THRDIALOGBTN2", @"Ignore");
-            MsgCaption = (string)LocalizationKey.GetValue("IDS_THRDIALOGCAP", @"System Thermal Notice");
-            MsgContest = (string)LocalizationKey.GetValue("IDS_THRDIALOG", @"Your Fabrikam DEC is overheating. Ensure the\minimum ventilation clearances are met:\\1 inch at each side\2 inches above\4 inches behind* \\* If your Fabrikam DEC is in a cabinet, the rear of the cabinet must be open.\\Your DEC will automatically shut down if the temperature exceeds its operating limit.");
+            ThermalDlgBtn1 = (string)(LocalizationKey?.GetValue("IDS_THRDIALOGBTN1") ?? @"Shut Down");
+            ThermalDlgBtn2 = (string)(LocalizationKey?.GetValue("IDS_THRDIALOGBTN2") ?? @"Ignore");
+            MsgCaption = (string)(LocalizationKey?.GetValue("IDS_THRDIALOGCAP") ?? @"System Thermal Notice");
+            MsgContest = (string)(LocalizationKey?.GetValue("IDS_THRDIALOG") ?? @"Your Fabrikam DEC is overheating. Ensure the\minimum ventilation clearances are met:\\1 inch at each side\2 inches above\4 inches behind* \\* If your Fabrikam DEC is in a cabinet, the rear of the cabinet must be open.\\Your DEC will automatically shut down if the temperature exceeds its operating limit.");
             // Stored text uses a backslash for a line break; a double backslash gives an empty
             // line.
             MsgContest = MsgContest.Replace('\\','\n');
-            LocalizationKey.Close();
+            LocalizationKey?.Close();
         }
 
         /// <summary>
         /// Enables SeShutdownPrivilege on this process token before calling ExitWindowsEx, which
-        /// needs it for a shutdown. Return values of the four calls are not checked, so a failed
+        /// needs it for a shutdown. Return values of the calls are not checked, so a failed
         /// step surfaces only as no shutdown.
         /// </summary>
         public void Shutdown(int flg)
@@ -207,6 +210,7 @@ namespace Vista_Thermal_AddIn
             tp.Attr = SE_PRIVILEGE_ENABLED;
             LookupPrivilegeValue(null, SE_SHUTDOWN_NAME, ref tp.Luid);
             AdjustTokenPrivileges(htok, false, ref tp, 0, IntPtr.Zero, IntPtr.Zero);
+            CloseHandle(htok);
             ExitWindowsEx(flg, 0);
         }
 

@@ -109,6 +109,23 @@ public class ThermalAddInTests
 	}
 
 	[Fact]
+	public void MissingStringsKeyWarnsWithDefaultsAndMissingFlagKeyEndsLaunch()
+	{
+		RegistryKey oKey = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\EHMSAS");
+		oKey.SetValue("TH_FLAG", 2, RegistryValueKind.DWord);
+		oKey.DeleteSubKeyTree("STR", false);
+		StringWriter oOut = Redirect(new StringReader(""));
+		ThermalAddIn oAddIn = Initialize("Background");
+		Task oLaunch = Task.Run(() => oAddIn.Launch(new AddInHost()));
+		Thread.Sleep(1000);
+		oAddIn.Uninitialize();
+		Assert.True(oLaunch.Wait(10000));
+		Assert.Contains("[System Thermal Notice]\nYour Fabrikam DEC is overheating. Ensure the\nminimum", oOut.ToString());
+		Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\EHMSAS");
+		Assert.True(Task.Run(() => Initialize("Background").Launch(new AddInHost())).Wait(10000));
+	}
+
+	[Fact]
 	public void ShutDownAnswerFromTheExampleShutsDown()
 	{
 		string sRegistry = TempPath();

@@ -38,6 +38,11 @@ int OpenProcessToken(void *proc, int access, void **tok)
 	return *tok != NULL;
 }
 
+int CloseHandle(void *h)
+{
+	return h == TOKEN;
+}
+
 int LookupPrivilegeValue(const char *host, const char *name, long long *luid)
 {
 	if (strcmp(name, "SeShutdownPrivilege"))

@@ -111,9 +111,8 @@ public class ThermalAddInTests
 	[Fact]
 	public void MissingStringsKeyWarnsWithDefaultsAndMissingFlagKeyEndsLaunch()
 	{
-		RegistryKey oKey = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\EHMSAS");
-		oKey.SetValue("TH_FLAG", 2, RegistryValueKind.DWord);
-		oKey.DeleteSubKeyTree("STR", false);
+		SetFlag(2);
+		Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\EHMSAS\STR");
 		StringWriter oOut = Redirect(new StringReader(""));
 		ThermalAddIn oAddIn = Initialize("Background");
 		Task oLaunch = Task.Run(() => oAddIn.Launch(new AddInHost()));

@@ -15,7 +15,7 @@ namespace Vista_Thermal_AddIn
 		private string ThermalDlgBtn1 = string.Empty;
 		private string ThermalDlgBtn2 = string.Empty;
 		private string MsgCaption = string.Empty;
-		private string MsgContest = string.Empty;
+		private string MsgContent = string.Empty;
         
         [DllImport("kernel32.dll", ExactSpelling = true)]
         internal static extern IntPtr GetCurrentProcess();
@@ -138,7 +138,7 @@ namespace Vista_Thermal_AddIn
                         // Raised again on every pass while the flag stays set, so the warning
                         // keeps coming back every five seconds until the flag clears. The dialog
                         // closes itself after 10 seconds.
-                        oAddInHost.HostControl.Dialog(MsgContest, MsgCaption, arrBtns, 10, true, null, dlgResultDel);
+                        oAddInHost.HostControl.Dialog(MsgContent, MsgCaption, arrBtns, 10, true, null, dlgResultDel);
                     }
                     Thread.Sleep(5000);
                 }
@@ -187,10 +187,10 @@ namespace Vista_Thermal_AddIn
             ThermalDlgBtn1 = (string)(LocalizationKey?.GetValue("IDS_THRDIALOGBTN1") ?? @"Shut Down");
             ThermalDlgBtn2 = (string)(LocalizationKey?.GetValue("IDS_THRDIALOGBTN2") ?? @"Ignore");
             MsgCaption = (string)(LocalizationKey?.GetValue("IDS_THRDIALOGCAP") ?? @"System Thermal Notice");
-            MsgContest = (string)(LocalizationKey?.GetValue("IDS_THRDIALOG") ?? @"Your Fabrikam DEC is overheating. Ensure the\minimum ventilation clearances are met:\\1 inch at each side\2 inches above\4 inches behind* \\* If your Fabrikam DEC is in a cabinet, the rear of the cabinet must be open.\\Your DEC will automatically shut down if the temperature exceeds its operating limit.");
+            MsgContent = (string)(LocalizationKey?.GetValue("IDS_THRDIALOG") ?? @"Your Fabrikam DEC is overheating. Ensure the\minimum ventilation clearances are met:\\1 inch at each side\2 inches above\4 inches behind* \\* If your Fabrikam DEC is in a cabinet, the rear of the cabinet must be open.\\Your DEC will automatically shut down if the temperature exceeds its operating limit.");
             // Stored text uses a backslash for a line break; a double backslash gives an empty
             // line.
-            MsgContest = MsgContest.Replace('\\','\n');
+            MsgContent = MsgContent.Replace('\\','\n');
             LocalizationKey?.Close();
         }
 

@@ -179,11 +179,11 @@ namespace Vista_Thermal_AddIn
             }
         }
         
-        public void LocalizationStr(int LnagID)
+        public void LocalizationStr(int LangID)
         {
             // The subkey name is the culture LCID in hex, so 1033 reads STR\409. If that subkey
             // does not exist, LocalizationKey is null and the built-in defaults are used.
-            RegistryKey LocalizationKey = Registry.LocalMachine.OpenSubKey(string.Format(@"SOFTWARE\EHMSAS\STR\{0:X}", LnagID));
+            RegistryKey LocalizationKey = Registry.LocalMachine.OpenSubKey(string.Format(@"SOFTWARE\EHMSAS\STR\{0:X}", LangID));
             ThermalDlgBtn1 = (string)(LocalizationKey?.GetValue("IDS_THRDIALOGBTN1") ?? @"Shut Down");
             ThermalDlgBtn2 = (string)(LocalizationKey?.GetValue("IDS_THRDIALOGBTN2") ?? @"Ignore");
             MsgCaption = (string)(LocalizationKey?.GetValue("IDS_THRDIALOGCAP") ?? @"System Thermal Notice");

@@ -115,6 +115,7 @@ public class ThermalAddInTests
 		Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\EHMSAS\STR");
 		StringWriter oOut = Redirect(new StringReader(""));
 		ThermalAddIn oAddIn = Initialize("Background");
+		// Task, not Launch's Thread: under Mono an exception out of a Thread is lost, Wait rethrows it.
 		Task oLaunch = Task.Run(() => oAddIn.Launch(new AddInHost()));
 		Thread.Sleep(1000);
 		oAddIn.Uninitialize();
